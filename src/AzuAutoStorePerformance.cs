@@ -40,9 +40,9 @@ public sealed class Plugin : BaseUnityPlugin
             // With visibility checks skipped, the field can be read even if it is not public. The
             // field is read on every call, so a reassigned dictionary is still seen.
             var readMethod = new DynamicMethod("ReadAutoStoreGroups", groupsField.FieldType, Type.EmptyTypes, typeof(Plugin), true);
-            var getGroups = readMethod.GetILGenerator();
-            getGroups.Emit(OpCodes.Ldsfld, groupsField);
-            getGroups.Emit(OpCodes.Ret);
+            var il = readMethod.GetILGenerator();
+            il.Emit(OpCodes.Ldsfld, groupsField);
+            il.Emit(OpCodes.Ret);
             GroupLookup.ReadGroups = (Func<Dictionary<string, HashSet<string>>>)readMethod.CreateDelegate(typeof(Func<Dictionary<string, HashSet<string>>>));
             SetOptimizationEnabled(true);
             Logger.LogInfo("Optimized group membership checks for AzuAutoStore " + assembly.GetName().Version + ". Storage rules and transfer handling are unchanged.");
